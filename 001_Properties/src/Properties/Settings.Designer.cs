@@ -1,0 +1,30 @@
+#pragma warning disable 1591
+
+namespace Update.Properties {
+    
+    
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator"+
+        "", "17.11.0.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+        
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(" https://apps.portal.example/api")]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        public string WEB_API {
+            get {
+                return ((string)(this["WEB_API"]));
+            }
+        }
+    }
+}
+
+#pragma warning restore 1591
