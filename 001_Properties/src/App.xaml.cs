@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Update
+{
+    public partial class App : Application
+    {
+    }
+}
