@@ -69,7 +69,7 @@ namespace Setup
 
                 uninstallKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
 
-                uninstallKey.SetValue("DisplayIcon", _appDir + @"\JonasFieldTime.FennotraApp", RegistryValueKind.String);
+                uninstallKey.SetValue("DisplayIcon", _appDir + @"\FennotraFieldTime.FennotraApp", RegistryValueKind.String);
 
                 uninstallKey.SetValue("DisplayName", _displayName, RegistryValueKind.String);
 

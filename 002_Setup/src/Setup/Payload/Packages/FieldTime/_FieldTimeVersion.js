@@ -1,0 +1,1 @@
+var fieldTimeVersion = "1.0.0";
