@@ -104,31 +104,39 @@ namespace Setup
                 //disable button
                 nextButton.IsEnabled = false;
 
-                userControl3.PerformInstall(AppDir);
+                string error = userControl3.PerformInstall(AppDir);
                 _ucCounter++;
 
-                System.Threading.Thread.Sleep(1000 * 3);
-                UpdateVersionFileWithHostingServerUrl();
-                System.Threading.Thread.Sleep(1000 * 3);
+                if (error == null)
+                {
+                    System.Threading.Thread.Sleep(1000 * 3);
+                    UpdateVersionFileWithHostingServerUrl();
+                    System.Threading.Thread.Sleep(1000 * 3);
+                }
 
                 userControl3.Visibility = System.Windows.Visibility.Hidden;
                 userControl1.Visibility = System.Windows.Visibility.Visible;
                 lblHeader.Content = "Completing the FieldTime Wizard";
-                userControl1.lblText.Content = "Click Finish to exit the FieldTime Wizard.";
+                userControl1.lblText.Content = error == null
+                    ? "Click Finish to exit the FieldTime Wizard."
+                    : $"Installation was not successful: {error}{Environment.NewLine}Please see log in installation folder and/or try installation again.{Environment.NewLine}Click Finish to exit the FieldTime Wizard.";
                 Button closeButton = (Button)MainGrid.FindName("btnClose");
                 closeButton.Content = "Finish";
                 nextButton.Visibility = System.Windows.Visibility.Hidden;
 
-                try
+                if (error == null)
                 {
-                    var verKey = "Version:";
-                    var ver = File.ReadAllLines(AppDir + @"\_repository.list").FirstOrDefault(line => line.StartsWith(verKey)).Trim().Substring(verKey.Length);
-                    var uu = new UpdateUninstall(DISPLAY_NAME, AppDir);
-                    uu.DeleteAllUninstalls();
-                    uu.UpdateVersion(ver);
-                }
-                catch (Exception)
-                {
+                    try
+                    {
+                        var verKey = "Version:";
+                        var ver = File.ReadAllLines(AppDir + @"\_repository.list").FirstOrDefault(line => line.StartsWith(verKey)).Trim().Substring(verKey.Length);
+                        var uu = new UpdateUninstall(DISPLAY_NAME, AppDir);
+                        uu.DeleteAllUninstalls();
+                        uu.UpdateVersion(ver);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
 
                 _ucCounter++;

@@ -36,8 +36,9 @@ namespace Setup
             DoEvents();
         }
 
-        public void PerformInstall(string installationFolder)
+        public string PerformInstall(string installationFolder)
         {
+            string error = null;
             DoEvents(); //force progress bar movement
             uc3PrBar.Value = 0;
             uc3PrBar.Maximum = 16;
@@ -185,14 +186,15 @@ namespace Setup
                 //Installation
                 GrantDirAccess(installationFolder, FileSystemRights.ReadAndExecute);
                 //logsDir 
-                GrantDirAccess(Path.GetDirectoryName(_logFile), FileSystemRights.FullControl);
+                GrantDirAccess(Path.GetDirectoryName(_logFile), FileSystemRights.Modify);
                 //Launcher
-                GrantFileAccess(Path.Combine(installationFolder, "FennotraFieldTime.FennotraApp"), FileSystemRights.FullControl);
+                GrantFileAccess(Path.Combine(installationFolder, "FennotraFieldTime.FennotraApp"), FileSystemRights.ReadAndExecute);
 
                 MovePrBar();
             }
             catch (Exception ex)
             {
+                error = ex.Message;
                 if (ex.Message != null)
                 {
                     log(ex.Message);
@@ -216,6 +218,7 @@ namespace Setup
 
             MovePrBar();
             log($"Steps: {uc3PrBar.Value}");
+            return error;
         }
 
         private double MovePrBar()
@@ -267,8 +270,13 @@ namespace Setup
             process.BeginErrorReadLine();
 
             process.WaitForExit();
+            int exitCode = process.ExitCode;
             process.Close();
             log(sbOutput.ToString());
+            if (exitCode != 0)
+            {
+                throw new Exception($@"'{cmd} {args}' ended with exit code {exitCode}.");
+            }
         }
 
         public static void CreateAppShortcut(string shortcutName, string shortcutPath, string targetFileLocation, string installDir)

@@ -102,8 +102,8 @@ namespace Uninstall
                try
                {
                   GrantDirAccess(appDir, FileSystemRights.ReadAndExecute);
-                  GrantDirAccess(Path.Combine(appDir, "Logs"), FileSystemRights.FullControl);
-                  GrantFileAccess(Path.Combine(appDir, "Fennotra" + JONASAPP + ".FennotraApp"), FileSystemRights.FullControl);
+                  GrantDirAccess(Path.Combine(appDir, "Logs"), FileSystemRights.Modify);
+                  GrantFileAccess(Path.Combine(appDir, "Fennotra" + JONASAPP + ".FennotraApp"), FileSystemRights.ReadAndExecute);
                }
                catch (Exception) { }
 
@@ -243,7 +243,7 @@ namespace Uninstall
          DirectorySecurity dSecurity = dInfo.GetAccessControl();
          dSecurity.AddAccessRule(new FileSystemAccessRule(
                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-               fsr, // FileSystemRights.ReadAndExecute / FileSystemRights.FullControl
+               fsr, // FileSystemRights.ReadAndExecute / FileSystemRights.Modify
                InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                PropagationFlags.NoPropagateInherit,
                AccessControlType.Allow));
@@ -263,7 +263,7 @@ namespace Uninstall
          FileSecurity fSecurity = dInfo.GetAccessControl();
          fSecurity.AddAccessRule(new FileSystemAccessRule(
                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-               fsr, // FileSystemRights.ReadAndExecute / FileSystemRights.FullControl
+               fsr, // FileSystemRights.ReadAndExecute
                AccessControlType.Allow));
          dInfo.SetAccessControl(fSecurity);
       }
