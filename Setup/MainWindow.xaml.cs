@@ -15,7 +15,7 @@ namespace Setup
     {
         private int _ucCounter;
 
-        private const string APPLICAION = "FieldTime";
+        private const string APPLICATION = "FieldTime";
         private const string DISPLAY_NAME = "Fennotra FieldTime";
 
         private const string ENV_VAR_KEY = "FennotraWebApi";
@@ -40,7 +40,7 @@ namespace Setup
                 foreach (var row in File.ReadAllLines(appFile))
                 {
                     string[] keyVal = row.Split(new char[] { '=' }, 2);
-                    if (keyVal.Count() > 1 && keyVal[0].Trim() == APPLICAION)
+                    if (keyVal.Count() > 1 && keyVal[0].Trim() == APPLICATION)
                     {
                         AppDir = keyVal[1].Trim();
                         break;

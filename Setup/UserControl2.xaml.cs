@@ -13,9 +13,9 @@ namespace Setup
         {
             InitializeComponent();
 
-            string AppDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string programFilesFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-            txtFPath.Text = $@"{AppDir}\Jonas Software Applications\FieldTime";
+            txtFPath.Text = $@"{programFilesFolder}\Jonas Software Applications\FieldTime";
         }
 
         private void btnBrowse_Click(object sender, RoutedEventArgs e)

@@ -11,7 +11,7 @@ namespace Uninstall
 {
    class Program
    {
-      private const string APPLICAION   = "FieldTime";
+      private const string APPLICATION  = "FieldTime";
       private const string JONASAPP     = "FieldTime";
       private const string DISPLAY_NAME = "Fennotra FieldTime";
 
@@ -33,8 +33,8 @@ namespace Uninstall
 
          string appDir = string.Empty;
 
-         string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-         string appConfig = Path.Combine(localAppData, @"Fennotra Software\Applications.cfg");
+         string commonApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+         string appConfig = Path.Combine(commonApplicationData, @"Fennotra Software\Applications.cfg");
 
          if (File.Exists(appConfig))
          {
@@ -50,9 +50,9 @@ namespace Uninstall
                }
             }
 
-            if (appToPath.ContainsKey(APPLICAION))
+            if (appToPath.ContainsKey(APPLICATION))
             {
-               appDir = appToPath[APPLICAION];
+               appDir = appToPath[APPLICATION];
             }
          }
 
@@ -175,15 +175,15 @@ namespace Uninstall
 
                try
                {
-                  string shortcut1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), @"Fennotra Software\" + fennotraShortcut);
-                  File.Delete(shortcut1);
+                  string programsShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), @"Fennotra Software\" + fennotraShortcut);
+                  File.Delete(programsShortcut);
                }
                catch (Exception) { }
 
                try
                {
-                  string shortcut2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), fennotraShortcut);
-                  File.Delete(shortcut2);
+                  string desktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), fennotraShortcut);
+                  File.Delete(desktopShortcut);
                }
                catch (Exception) { }
 
@@ -193,21 +193,21 @@ namespace Uninstall
                   {
                      if (key != null)
                      {
-                        key.DeleteValue("Fennotra" + APPLICAION + "Path");
+                        key.DeleteValue("Fennotra" + APPLICATION + "Path");
                         SendNotifyMessage((IntPtr)HWND_BROADCAST, WM_SETTINGCHANGE, (UIntPtr)0, "Environment");
                      }
                   }
                   catch (Exception) { }
                }
 
-               if (appToPath.ContainsKey(APPLICAION))
+               if (appToPath.ContainsKey(APPLICATION))
                {
-                  appToPath.Remove(APPLICAION);
+                  appToPath.Remove(APPLICATION);
                }
 
                {
-                  string setupShortPath = GetShortPathName(Path.Combine(appDir, "Uninstall.exe"));
-                  string cmdArgs = string.Format(@"/c ""ping 127.0.0.1 -n 4 > nul & del /s /q ""{0}""""", setupShortPath);
+                  string uninstallShortPath = GetShortPathName(Path.Combine(appDir, "Uninstall.exe"));
+                  string cmdArgs = string.Format(@"/c ""ping 127.0.0.1 -n 4 > nul & del /s /q ""{0}""""", uninstallShortPath);
                   StartProcess("cmd.exe", cmdArgs, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
                }
             }
@@ -216,7 +216,7 @@ namespace Uninstall
             uu.DeleteAllUninstalls();
 
             {
-               List<string> appList = appToPath.Where(t => t.Key != "Fennotra" + APPLICAION).Select(p => p.Key + "=" + p.Value).OrderBy(p => p).ToList();
+               List<string> appList = appToPath.Where(t => t.Key != "Fennotra" + APPLICATION).Select(p => p.Key + "=" + p.Value).OrderBy(p => p).ToList();
                File.WriteAllLines(appConfig, appList);
             }
          }
@@ -258,14 +258,14 @@ namespace Uninstall
          GrantFileInfoAccess(new FileInfo(fullPath), fsr);
       }
 
-      static void GrantFileInfoAccess(FileInfo dInfo, FileSystemRights fsr)
+      static void GrantFileInfoAccess(FileInfo fInfo, FileSystemRights fsr)
       {
-         FileSecurity fSecurity = dInfo.GetAccessControl();
+         FileSecurity fSecurity = fInfo.GetAccessControl();
          fSecurity.AddAccessRule(new FileSystemAccessRule(
                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
                fsr, // FileSystemRights.ReadAndExecute
                AccessControlType.Allow));
-         dInfo.SetAccessControl(fSecurity);
+         fInfo.SetAccessControl(fSecurity);
       }
 
       static void StartProcess(string cmd, string args, string workingDir)

@@ -22,7 +22,7 @@ namespace Update
 	/// </summary>
 	public partial class MainWindow : Window
 	{
-		const string APPLICAION = "FieldTime";
+		const string APPLICATION = "FieldTime";
 		const string DISPLAY_NAME = "Fennotra FieldTime";
 		const string ENV_VAR_KEY = "FennotraWebApi";
 		const string DEFAULT_HOST_URL = "https://apps.portal.example";
@@ -52,7 +52,7 @@ namespace Update
 				foreach (var line in System.IO.File.ReadAllLines(mainRegPath))
 				{
 					var keyAndValue = line.Split(new[] { '=' }, 2);
-					if (keyAndValue.Count() > 1 && keyAndValue[0].Trim() == APPLICAION)
+					if (keyAndValue.Count() > 1 && keyAndValue[0].Trim() == APPLICATION)
                     {
 						AppDir = keyAndValue[1].Trim();
 						break;
@@ -126,7 +126,7 @@ namespace Update
 			{
 				var pipeFolder = "//./pipe/";
 
-				IEnumerable<string> Pipes = Directory.GetFiles(pipeFolder, string.Format("FennotraBrowser_{0}_*", APPLICAION));
+				IEnumerable<string> Pipes = Directory.GetFiles(pipeFolder, string.Format("FennotraBrowser_{0}_*", APPLICATION));
 				foreach (string sPipe in Pipes)
 				{
 					try
@@ -199,8 +199,8 @@ namespace Update
 				: new Uri(hostingServerUrl).GetLeftPart(UriPartial.Authority);
 			
 			var versionFileName = AppDir + "\\_FieldTimeVersion.js"; if (File.Exists(versionFileName))
-				using (var sr = File.AppendText(versionFileName))
-					sr.WriteLine(@"var hostingServerUrl = """ + hostingServerUrl + @""";");
+				using (var sw = File.AppendText(versionFileName))
+					sw.WriteLine(@"var hostingServerUrl = """ + hostingServerUrl + @""";");
 		}
 
 		private void Window_Closing(object sender, CancelEventArgs e)
