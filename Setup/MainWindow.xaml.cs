@@ -83,8 +83,6 @@ namespace Setup
 
         private void btnNext_Click(object sender, RoutedEventArgs e)
         {
-            Label lblHeader = (Label)MainGrid.FindName("lblHeader");
-            Button nextButton = (Button)sender;
             if (_ucCounter == 0)
             {
                 userControl1.Visibility = System.Windows.Visibility.Hidden;
@@ -102,7 +100,7 @@ namespace Setup
                 lblHeader.Content = "Installing FieldTime";
 
                 //disable button
-                nextButton.IsEnabled = false;
+                btnNext.IsEnabled = false;
 
                 string error = userControl3.PerformInstall(AppDir);
                 _ucCounter++;
@@ -120,9 +118,8 @@ namespace Setup
                 userControl1.lblText.Content = error == null
                     ? "Click Finish to exit the FieldTime Wizard."
                     : $"Installation was not successful: {error}{Environment.NewLine}Please see log in installation folder and/or try installation again.{Environment.NewLine}Click Finish to exit the FieldTime Wizard.";
-                Button closeButton = (Button)MainGrid.FindName("btnClose");
-                closeButton.Content = "Finish";
-                nextButton.Visibility = System.Windows.Visibility.Hidden;
+                btnClose.Content = "Finish";
+                btnNext.Visibility = System.Windows.Visibility.Hidden;
 
                 if (error == null)
                 {

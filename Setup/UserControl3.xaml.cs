@@ -290,7 +290,7 @@ namespace Setup
 
             WshShell shell = new WshShell();
 
-            IWshShortcut shortcut = shell.CreateShortcut(shortcutLocation) as IWshShortcut; ;
+            IWshShortcut shortcut = shell.CreateShortcut(shortcutLocation) as IWshShortcut;
 
             shortcut.IconLocation = targetFileLocation;
             shortcut.Description = JONASAPP;

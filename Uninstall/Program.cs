@@ -38,15 +38,12 @@ namespace Uninstall
 
          if (File.Exists(appConfig))
          {
-            if (File.Exists(appConfig))
+            foreach (string line in File.ReadAllLines(appConfig))
             {
-               foreach (string line in File.ReadAllLines(appConfig))
+               string[] parts = line.Split(new char[] { '=' }, 2);
+               if (parts.Count() > 1)
                {
-                  string[] parts = line.Split(new char[] { '=' }, 2);
-                  if (parts.Count() > 1)
-                  {
-                     appToPath[parts[0].Trim()] = parts[1].Trim();
-                  }
+                  appToPath[parts[0].Trim()] = parts[1].Trim();
                }
             }
 

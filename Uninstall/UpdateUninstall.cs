@@ -64,8 +64,8 @@ namespace Uninstall
          {
             subKey = rootKey.CreateSubKey(key);
             subKey.SetValue("InstallDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), RegistryValueKind.String);
-           subKey.SetValue(_DISPLAY_NAME, _displayName, RegistryValueKind.String);
-           subKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
+            subKey.SetValue(_DISPLAY_NAME, _displayName, RegistryValueKind.String);
+            subKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
             subKey.SetValue("DisplayIcon", _appDir + @"\" + _FENNOTRA_DISPLAY_ICON, RegistryValueKind.String);
             subKey.SetValue("InstallLocation", _appDir, RegistryValueKind.String);
             subKey.SetValue("ModifyPath", _appDir + @"\Update.exe", RegistryValueKind.String);

@@ -71,7 +71,6 @@ namespace Update
 				}
 			}
 
-			var updtControl1 = (UpdtControl1)MainGrid.Children.Cast<UIElement>().First(elem => elem is UpdtControl1);
 			updtControl1.Init(this);
 			DoEvents();
 
@@ -108,7 +107,6 @@ namespace Update
 		}
 		private void NextStep()
 		{
-			var lblHeader = (Label)MainGrid.FindName("lblHeader");
 			updtControl1.Visibility = Visibility.Hidden;
 			updtControl2.Visibility = Visibility.Visible;
 			lblHeader.Content = "Updating FieldTime";
@@ -178,7 +176,6 @@ namespace Update
 				updtControl1.lblText3.Content = " Please see log in installation folder and/or try update again.";
 			}
 
-			var btnClose = (Button)MainGrid.FindName("btnClose");
 			btnClose.Content = "Finish";
 
             btnNext.Visibility = Visibility.Hidden;
@@ -215,8 +212,6 @@ namespace Update
 
 		private void StartProcess(string cmd, string args, string workingDir)
 		{
-			var output = new StringBuilder();
-
 			var proc = new Process
 			{
 				StartInfo = new ProcessStartInfo
